@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using System.ComponentModel;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Security.Principal;
+using TelraNor;
+namespace TelraNor
+{
+    public partial class HomeView : Window, INotifyPropertyChanged
+    {
+        private enum VpnVisualState
+        {
+            Disconnected = 0,
+            Pending = 1,
+            Connected = 2
+        }
+
+        private enum OpenVpnTransport { Udp = 0, Tcp = 1 }
+
+        private async Task WaitOpenVpnExitorKill(TimeSpan softTimeout)
+        {
+            try
+            {
+                await Task.Run(delegate ()
+                {
+                    foreach (Process ovpnGui in Process.GetProcessesByName("openvpn-gui"))
+                    {
+                        try
+                        {
+                            ovpnGui.CloseMainWindow();
+                            ovpnGui.WaitForExit(1000);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                });
+            }
+            catch
+            {
+            }
+            await Task.Delay(300);
+            try
+            {
+                ProcessStartInfo processStartInfo = new ProcessStartInfo();
+                processStartInfo.FileName = "sc";
+                processStartInfo.Arguments = "stop OpenVPNService";
+                processStartInfo.UseShellExecute = false;
+                processStartInfo.CreateNoWindow = true;
+                processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                Process.Start(processStartInfo)?.WaitForExit(1500);
+            }
+            catch
+            {
+            }
+            try
+            {
+                Stopwatch stopWatch = Stopwatch.StartNew();
+                while (stopWatch.Elapsed < softTimeout)
+                {
+                    Process[] ovpnProcs = Process.GetProcessesByName("openvpn");
+                    if (ovpnProcs.Length == 0)
+                    {
+                        break;
+                    }
+
+                    foreach (var p in ovpnProcs)
+                    {
+                        try
+                        {
+                            if (!p.HasExited)
+                            {
+                                p.CloseMainWindow();
+                                p.WaitForExit(500);
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+
+                    if (!Process.GetProcessesByName("openvpn").Any())
+                    {
+                        break;
+                    }
+                    await Task.Delay(250);
+                }
+            }
+            catch
+            {
+            }
+            HomeView.KillOpenVpnHard();
+        }
+    }
+}
