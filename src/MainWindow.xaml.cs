@@ -99,5 +99,17 @@ namespace TelraNor
             this.Close();
         }
 
+        /// <summary>Back: opens a new MainWindow where <paramref name="from"/> stands, then closes it.</summary>
+        internal static void ShowFrom(Window from)
+        {
+            new MainWindow
+            {
+                Top = from.Top,
+                Left = from.Left,
+                WindowStartupLocation = WindowStartupLocation.Manual
+            }.Show();
+            from.Close();
+        }
+
     }
 }

@@ -52,6 +52,10 @@ namespace TelraNor {
         NCM_SHAREDACCESSHOST_RAS = (NCM_SHAREDACCESSHOST_LAN + 1)
     }
 
+    public interface INetConnection { }
+
+    public interface INetSharingEveryConnectionCollection { }
+
     [ComImport]
     [Guid("C08956B7-1CD3-11D1-B1C5-00805FC1270E")]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]

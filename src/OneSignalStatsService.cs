@@ -120,7 +120,7 @@ namespace TelraNor
                 var json    = JsonSerializer.Serialize(payload);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
                 using var resp    = await _http.PostAsync(
-                    "https://api.stats-host.example:8088/windows/api/onesignal_sync.php", content);
+                    Api.BaseUrl + "onesignal_sync.php", content);
                 var body = await resp.Content.ReadAsStringAsync();
                 Debug.WriteLine($"OneSignalStats resp={body}");
             }
