@@ -37,6 +37,7 @@ namespace TelraNor.Routing
 
         public void Cleanup()
         {
+            _applyLock.Wait();
             try
             {
                 foreach (var ip in _lastIPs.ToArray())
@@ -53,12 +54,13 @@ namespace TelraNor.Routing
             {
                 _lastIPs.Clear();
                 _lastCIDRs.Clear();
+                _applyLock.Release();
             }
         }
 
         public void Apply(BypassProfile profile)
         {
-            ApplyDeltaAsync(profile);
+            ApplyDeltaAsync(profile).GetAwaiter().GetResult();
         }
 
         public async Task ApplyDeltaAsync(BypassProfile profile, bool forceDropActive = true, int dropMillis = 1500,

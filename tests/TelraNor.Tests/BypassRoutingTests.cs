@@ -80,6 +80,16 @@ public sealed class BypassRoutingTests : IDisposable
     }
 
     [Fact]
+    public void Apply_returns_once_the_routes_are_in_place()
+    {
+        using var manager = new DomainBypassManager();
+        manager.Apply(Profile(["localhost"], "203.0.113.0/24"));
+        AssertRoutes(0,
+            $"route add 127.0.0.1 mask 255.255.255.255 {Via}",
+            $"route add 203.0.113.0 mask 255.255.255.0 {Via}");
+    }
+
+    [Fact]
     public async Task Refused_route_is_never_deleted_and_Cleanup_deletes_the_rest_once()
     {
         Environment.SetEnvironmentVariable("TELRANOR_ROUTE_REFUSE", "203.0.113.0");
