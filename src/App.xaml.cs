@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
@@ -14,8 +13,6 @@ namespace TelraNor
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            // VpnHotspotManager reads PowerShell's output as Windows-1251, a code page .NET serves only once registered.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             _ = OneSignalStatsService.TrackAppOpenAsync();
             _ = CheckForUpdateAsync();
         }

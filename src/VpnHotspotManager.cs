@@ -67,6 +67,7 @@ namespace TelraNor
             await Task.Run(() =>
             {
                 string script = @"
+$ErrorActionPreference = 'Stop'
 $tap = Get-NetAdapter | Where-Object { $_.InterfaceDescription -like ""*TAP*"" -and $_.Status -eq ""Up"" }
 $wifi = Get-NetAdapter | Where-Object { $_.InterfaceDescription -like ""*Wi-Fi*"" -and $_.Status -eq ""Up"" }
 
@@ -76,14 +77,20 @@ if ($wifi -eq $null) { throw ""❌ Wi-Fi адаптер не найден или
 $tapIndex = $tap.ifIndex
 $wifiIndex = $wifi.ifIndex
 
-# Включение ICS вручную через реестр (WMI COM ICS Manager работает нестабильно)
-# Это грубый, но надёжный способ
+# Адрес раздаваемой сети ICS задаётся через реестр
 reg add ""HKLM\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters"" /v ScopeAddress /t REG_SZ /d 192.168.137.1 /f
 
 netsh interface ip set address name=""$($wifi.Name)"" source=dhcp
 netsh interface ip set address name=""$($tap.Name)"" source=dhcp
 
-# Теперь можно включить ICS через COM-объекты — но проще просить пользователя включить вручную
+# Включение ICS через COM-объект: VPN-адаптер раздаёт (0), Wi-Fi получает (1)
+$share = New-Object -ComObject HNetCfg.HNetShare
+foreach ($c in $share.EnumEveryConnection) {
+    $name = $share.NetConnectionProps.Invoke($c).Name
+    $config = $share.INetSharingConfigurationForINetConnection.Invoke($c)
+    if ($name -eq $tap.Name) { $config.EnableSharing(0) }
+    if ($name -eq $wifi.Name) { $config.EnableSharing(1) }
+}
 
 ";
                 ExecutePowerShell(script);
@@ -97,6 +104,7 @@ netsh interface ip set address name=""$($tap.Name)"" source=dhcp
                 try
                 {
                     string script = @"
+$ErrorActionPreference = 'Stop'
 $tap = Get-NetAdapter | Where-Object { $_.InterfaceDescription -like '*TAP*' -and $_.Status -eq 'Up' }
 $wifi = Get-NetAdapter | Where-Object { $_.InterfaceDescription -like '*Wi-Fi*' -and $_.Status -eq 'Up' }
 
@@ -107,12 +115,19 @@ if ($tap -ne $null) {
 if ($wifi -ne $null) {
     netsh interface ip set address name=""$($wifi.Name)"" source=dhcp
 }
+
+$share = New-Object -ComObject HNetCfg.HNetShare
+foreach ($c in $share.EnumEveryConnection) {
+    $config = $share.INetSharingConfigurationForINetConnection.Invoke($c)
+    if ($config.SharingEnabled) { $config.DisableSharing() }
+}
 ";
                     ExecutePowerShell(script);
                 }
                 catch (Exception ex)
                 {
                     Log("Ошибка при отключении ICS: " + ex.Message);
+                    throw;
                 }
             });
         }
@@ -127,21 +142,15 @@ if ($wifi -ne $null) {
                 FileName = "powershell",
                 Arguments = $"-ExecutionPolicy Bypass -File \"{path}\"",
                 Verb = "runas",
-                CreateNoWindow = true,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.GetEncoding(1251),
-                StandardErrorEncoding = Encoding.GetEncoding(1251)
+                WindowStyle = ProcessWindowStyle.Hidden,
+                UseShellExecute = true
             });
 
-            string _ = process.StandardOutput.ReadToEnd();
-            string error = process.StandardError.ReadToEnd();
             process.WaitForExit();
             File.Delete(path);
 
-            if (!string.IsNullOrWhiteSpace(error) && !error.Contains("WARNING"))
-                throw new Exception(error);
+            if (process.ExitCode != 0)
+                throw new Exception("PowerShell завершился с кодом " + process.ExitCode);
         }
 
         private void Log(string message)
