@@ -48,6 +48,7 @@ namespace TelraNor
                         catch
                         {
                         }
+                        ovpnGui.Dispose();
                     }
                 });
             }
@@ -92,6 +93,7 @@ namespace TelraNor
                         catch
                         {
                         }
+                        p.Dispose();
                     }
 
                     if (!Process.GetProcessesByName("openvpn").Any())

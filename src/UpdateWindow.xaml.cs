@@ -118,7 +118,7 @@ namespace TelraNor
                 }
                 catch
                 {
-                    if (File.Exists(tempPath) && !File.Exists(_savePath))
+                    if (File.Exists(tempPath))
                         File.Copy(tempPath, _savePath, overwrite: true);
                     try { File.Delete(tempPath); } catch { }
                 }
