@@ -1,5 +1,5 @@
 // Stand-in for the AvalonEdit package's highlighting registry (the package is not served here):
-// definitions registered by name and by file extension, and looked up again.
+// definitions registered and looked up by name (the file extensions are taken, and not looked up).
 using System;
 using System.Collections.Generic;
 
@@ -13,7 +13,6 @@ namespace ICSharpCode.AvalonEdit.Highlighting
     public class HighlightingManager
     {
         private readonly Dictionary<string, IHighlightingDefinition> _byName = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, IHighlightingDefinition> _byExtension = new(StringComparer.OrdinalIgnoreCase);
 
         public static HighlightingManager Instance { get; } = new HighlightingManager();
 
@@ -23,22 +22,12 @@ namespace ICSharpCode.AvalonEdit.Highlighting
                 return _byName.TryGetValue(name, out var def) ? def : null;
         }
 
-        public IHighlightingDefinition? GetDefinitionByExtension(string extension)
-        {
-            lock (_byName)
-                return _byExtension.TryGetValue(extension, out var def) ? def : null;
-        }
-
         public void RegisterHighlighting(string name, string[]? extensions, IHighlightingDefinition highlighting)
         {
             ArgumentNullException.ThrowIfNull(name);
             ArgumentNullException.ThrowIfNull(highlighting);
             lock (_byName)
-            {
                 _byName[name] = highlighting;
-                foreach (var ext in extensions ?? Array.Empty<string>())
-                    _byExtension[ext] = highlighting;
-            }
         }
     }
 }
