@@ -32,7 +32,7 @@ namespace TelraNor
 
         private enum OpenVpnTransport { Udp = 0, Tcp = 1 }
 
-        private async Task WaitOpenVpnExitorKill(TimeSpan softTimeout)
+        private async Task WaitOpenVpnExitOrKill(TimeSpan softTimeout)
         {
             try
             {
