@@ -36,7 +36,7 @@ namespace TelraNor
         {
             try
             {
-                await Task.Run(delegate ()
+                await Task.Run(() =>
                 {
                     foreach (Process ovpnGui in Process.GetProcessesByName("openvpn-gui"))
                     {
@@ -58,13 +58,14 @@ namespace TelraNor
             await Task.Delay(300);
             try
             {
-                ProcessStartInfo processStartInfo = new ProcessStartInfo();
-                processStartInfo.FileName = "sc";
-                processStartInfo.Arguments = "stop OpenVPNService";
-                processStartInfo.UseShellExecute = false;
-                processStartInfo.CreateNoWindow = true;
-                processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                Process.Start(processStartInfo)?.WaitForExit(1500);
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = "sc",
+                    Arguments = "stop OpenVPNService",
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    WindowStyle = ProcessWindowStyle.Hidden
+                })?.WaitForExit(1500);
             }
             catch
             {
@@ -106,7 +107,7 @@ namespace TelraNor
             catch
             {
             }
-            HomeView.KillOpenVpnHard();
+            KillOpenVpnHard();
         }
     }
 }
