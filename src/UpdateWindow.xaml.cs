@@ -76,7 +76,6 @@ namespace TelraNor
                 {
                     using var headReq = new HttpRequestMessage(HttpMethod.Head, _downloadUrl);
                     using var headResp = await http.SendAsync(headReq, HttpCompletionOption.ResponseHeadersRead, _cts.Token);
-                    _ = headResp.IsSuccessStatusCode;
                 }
                 catch
                 {
@@ -104,7 +103,7 @@ namespace TelraNor
                             Dispatcher.Invoke(() =>
                             {
                                 ProgressBar.Value = percent;
-                                StatusText.Text = string.Format((string)System.Windows.Application.Current.FindResource("Update_Progress"), percent);
+                                StatusText.Text = string.Format((string)Application.Current.FindResource("Update_Progress"), percent);
                             });
                         }
                     }
@@ -142,12 +141,11 @@ namespace TelraNor
                         {
                         }
                         Process.Start(psi);
-                        System.Windows.Application.Current.Shutdown();
+                        Application.Current.Shutdown();
                         return;
                     }
-                    catch (IOException ex)
+                    catch (IOException)
                     {
-                        _ = ex;
                         await Task.Delay(300 * attempt, _cts.Token);
                     }
                 }
@@ -162,7 +160,8 @@ namespace TelraNor
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             CancelButton.IsEnabled = false;
-            Dispatcher.Invoke(() => StatusText.Text = (string)System.Windows.Application.Current.FindResource("Update_Canceling")); _cts.Cancel();
+            Dispatcher.Invoke(() => StatusText.Text = (string)Application.Current.FindResource("Update_Canceling"));
+            _cts.Cancel();
             try
             {
                 var part = _savePath + ".part";
