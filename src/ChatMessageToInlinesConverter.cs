@@ -161,7 +161,6 @@ namespace TelraNor
                 Padding = new Thickness(12, 10, 12, 12),
                 BorderThickness = new Thickness(0)
             };
-            editor.Foreground = Brushes.White;
             editor.TextArea.SelectionBrush = new SolidColorBrush(Color.FromArgb(80, 255, 255, 255));
 
             var hl = TryGetHighlighting(lang);
@@ -224,7 +223,7 @@ namespace TelraNor
                     Foreground = Brushes.White
                 },
                 Padding = new Thickness(10, 4, 10, 4),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Background = (Brush)new BrushConverter().ConvertFromString("#EE8732"),
                 BorderThickness = new Thickness(0),
                 HorizontalAlignment = HorizontalAlignment.Right,
@@ -348,7 +347,7 @@ namespace TelraNor
                 Width = 28,
                 Height = 22,
                 Padding = new Thickness(0),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Background = (Brush)new BrushConverter().ConvertFromString("#EE8732"),
                 BorderThickness = new Thickness(0),
                 HorizontalAlignment = HorizontalAlignment.Right,
@@ -367,7 +366,7 @@ namespace TelraNor
             content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             factory.AppendChild(content);
 
-            var tpl = new System.Windows.Controls.ControlTemplate(typeof(Button)) { VisualTree = factory };
+            var tpl = new ControlTemplate(typeof(Button)) { VisualTree = factory };
 
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(Border.BackgroundProperty,
@@ -389,7 +388,7 @@ namespace TelraNor
         }
 
 
-        private static ICSharpCode.AvalonEdit.Highlighting.IHighlightingDefinition TryGetHighlighting(string lang)
+        private static IHighlightingDefinition TryGetHighlighting(string lang)
         {
             if (string.IsNullOrWhiteSpace(lang)) return null;
 
