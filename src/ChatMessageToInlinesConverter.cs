@@ -122,11 +122,11 @@ namespace TelraNor
 
         private static void AppendCode(Span span, string code, string lang)
         {
-            var titlePanel = new Grid();
-            titlePanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            titlePanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            titlePanel.Margin = new Thickness(0, 6, 0, 10);
-            titlePanel.SnapsToDevicePixels = true;
+            var codePanel = new Grid();
+            codePanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            codePanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            codePanel.Margin = new Thickness(0, 6, 0, 10);
+            codePanel.SnapsToDevicePixels = true;
 
             var header = new DockPanel { Margin = new Thickness(8, 0, 8, 6) };
             var langLabel = new TextBlock
@@ -145,7 +145,7 @@ namespace TelraNor
             header.Children.Add(copyBtn);
 
             Grid.SetRow(header, 0);
-            titlePanel.Children.Add(header);
+            codePanel.Children.Add(header);
 
             var editor = new TextEditor
             {
@@ -202,8 +202,8 @@ namespace TelraNor
                 Child = scroll
             };
             Grid.SetRow(card, 1);
-            titlePanel.Children.Add(card);
-            var block = new InlineUIContainer(titlePanel) { BaselineAlignment = BaselineAlignment.TextBottom };
+            codePanel.Children.Add(card);
+            var block = new InlineUIContainer(codePanel) { BaselineAlignment = BaselineAlignment.TextBottom };
 
             if (span.Inlines.Count > 0)
                 span.Inlines.Add(new LineBreak());
