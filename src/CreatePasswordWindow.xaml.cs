@@ -19,9 +19,8 @@ namespace TelraNor
         {
             if (Owner != null)
             {
+                // Centres on the owner, then shifts 45 down.
                 Left = Owner.Left + (Owner.Width - Width) / 2;
-                // Centres on the owner, then shifts 45 down: owner Left 100, Width 800 gives Left
-                // 100 + (800 - 380) / 2 = 310.
                 Top = Owner.Top + (Owner.Height - Height) / 2 + 45;
             }
         }
