@@ -202,12 +202,12 @@ namespace TelraNor.Routing
                     continue;
 
                 var props = ni.GetIPProperties();
-                var g = props.GatewayAddresses.Select(g => g?.Address)
+                var gateway = props.GatewayAddresses.Select(g => g?.Address)
                     .FirstOrDefault(a => a != null && a.AddressFamily == AddressFamily.InterNetwork);
                 var v4 = props.GetIPv4Properties();
-                if (g != null && v4 != null)
+                if (gateway != null && v4 != null)
                 {
-                    _gateway = g;
+                    _gateway = gateway;
                     _ifIndex = v4.Index;
                     return true;
                 }
