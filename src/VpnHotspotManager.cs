@@ -155,6 +155,7 @@ foreach ($c in $share.EnumEveryConnection) {
 
         private void Log(string message)
         {
+            Debug.WriteLine("VpnHotspot " + message);
         }
     }
 }
