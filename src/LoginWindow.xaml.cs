@@ -18,7 +18,7 @@ namespace TelraNor
         /// </summary>
         internal static void CompleteSignIn(Window from, string username)
         {
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "user.dat"), username);
+            File.WriteAllText(HomeView.UserFilePath, username);
             _ = OneSignalStatsService.OnUserAuthorizedAsync(username);
             new HomeView(username) { WindowStartupLocation = WindowStartupLocation.CenterScreen }.Show();
             from.Close();
